@@ -118,6 +118,15 @@ namespace VdcDorvavia
 		}		
 	}
 	
+	/// <summary>
+	/// Order of sorting on a property.
+	/// </summary>
+	public enum SortOrder
+	{
+		ASC,
+		DESC
+	}
+	
 	public class SortProperty
 	{
 		public SortProperty()
