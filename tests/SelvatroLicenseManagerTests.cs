@@ -1,0 +1,103 @@
+using System.Collections.Generic;
+using System.IO;
+using VdcCommon;
+using VdcUi;
+using Xunit;
+
+namespace VdcDorvavia.Tests
+{
+    public class SelvatroLicenseManagerTests
+    {
+        [Fact]
+        public void FolderLicenceIsRefusedByThePlugIn()
+        {
+            Assert.True(SelvatroLicenseManager.HasLicenseManager());
+            ApplicationFeatures.Instance.ForceGarvetraLicensing = true;
+            Assert.False(SelvatroLicenseManager.HasLicenseManager());
+            ApplicationFeatures.Instance.ForceGarvetraLicensing = false;
+
+            using (LicenceFolder folder = new LicenceFolder())
+            {
+                File.WriteAllText(folder.PathOf("local.tclic"), "");
+                Assert.False(new SelvatroLicenseManager().IsValid());
+                Assert.False(SelvatroLicenseManager.HasValidLicense(0));
+                Assert.Null(SelvatroLicenseManager.selectedLicense);
+            }
+        }
+
+        [Fact]
+        public void NetworkLicenceIsLeftToTheBackgroundChecker()
+        {
+            using (LicenceFolder folder = new LicenceFolder())
+            {
+                File.WriteAllText(folder.PathOf("server_Network.tclic"), "");
+                Assert.True(SelvatroLicenseManager.licenseChecker(true));
+
+                SelvatroLicenseManager.startStopLicenseChecker(true, true);
+                Assert.False(SelvatroLicenseManager.HasValidLicense(0));
+                SelvatroLicenseManager.startStopLicenseChecker(false, true);
+            }
+        }
+
+        [Fact]
+        public void AccountAndActivationCallsAreRefused()
+        {
+            Assert.True(SelvatroLicenseManager.HasLicenseManager());
+            string deviceId = SelvatroLicenseManager.getDeviceIds()[0];
+            var errors = new List<string>();
+            string error = "";
+            Assert.False(SelvatroLicenseManager.login("user", "password", ref error));
+            errors.Add(error);
+            Assert.False(SelvatroLicenseManager.activateOnline("MAGNET_VDC", "2.1", "SN-1", deviceId, ref error));
+            errors.Add(error);
+            Assert.False(SelvatroLicenseManager.activateOffline(ref error, "MAGNET_VDC", "2.1", "SN-1", deviceId, "key"));
+            errors.Add(error);
+            Assert.False(SelvatroLicenseManager.activateNetwork("localhost", 5053, false, new List<int> { 11 }, new List<int>(), ref error));
+            errors.Add(error);
+            Assert.False(SelvatroLicenseManager.deactivateOnline("SN-1", ref error));
+            errors.Add(error);
+            Assert.False(SelvatroLicenseManager.checkOutLicense(ref error));
+            errors.Add(error);
+            Assert.All(errors, e => Assert.Contains("licence server refused", e));
+
+            Assert.Empty(SelvatroLicenseManager.getModules());
+            Assert.False(SelvatroLicenseManager.checkModule(11));
+            Assert.Equal("", SelvatroLicenseManager.getModuleExpirationDate());
+            Assert.Equal("", SelvatroLicenseManager.getLicenseSerialNumber());
+            SelvatroLicenseManager.setLicensePath("none.tclic");
+            SelvatroLicenseManager.logout();
+        }
+
+        [Fact]
+        public void EditionFollowsTheHostApplication()
+        {
+            ApplicationFeatures features = ApplicationFeatures.Instance;
+            string version = features.version;
+            try
+            {
+                features.version = "3.4.5.6";
+                Assert.True(SelvatroLicenseManager.canActivateLicense());
+                Assert.Equal("MAGNET_VDC/3.4", SelvatroLicenseManager.getLicenseProductNameAndVersion());
+                Assert.Equal(11, SelvatroLicenseManager.getThisApplicationModuleId());
+
+                features.InspectionMode = true;
+                Assert.Equal("MAGNET_INSPECTION", SelvatroLicenseManager.getMainProduct());
+                Assert.Equal(1, SelvatroLicenseManager.getThisApplicationModuleId());
+            }
+            finally
+            {
+                features.version = version;
+                features.InspectionMode = false;
+            }
+        }
+
+        [Fact]
+        public void LicenceDialogGivesTheHostsAnswer()
+        {
+            WpfLicenseInformation.Answer = true;
+            Assert.True(SelvatroLicenseManager.showLicenseDialog(11));
+            WpfLicenseInformation.Answer = false;
+            Assert.False(SelvatroLicenseManager.showLicenseDialog(11));
+        }
+    }
+}
