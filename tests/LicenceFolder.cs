@@ -31,7 +31,7 @@ namespace VdcDorvavia.Tests
         }
 
         /// <summary>
-        /// Writes a licence entry for this machine, signed with a key of the test's own.
+        /// A licence entry for this machine, signed with a key of the test's own.
         /// </summary>
         public static KakeInformation SignedEntry(string kakeName)
         {

@@ -44,21 +44,25 @@ namespace VdcDorvavia.Tests
         {
             Assert.True(SelvatroLicenseManager.HasLicenseManager());
             string deviceId = SelvatroLicenseManager.getDeviceIds()[0];
-            var errors = new List<string>();
+            // Each call starts from an empty error, so each must set the stand-in's text itself.
             string error = "";
             Assert.False(SelvatroLicenseManager.login("user", "password", ref error));
-            errors.Add(error);
+            Assert.Contains("licence server refused", error);
+            error = "";
             Assert.False(SelvatroLicenseManager.activateOnline("MAGNET_VDC", "2.1", "SN-1", deviceId, ref error));
-            errors.Add(error);
+            Assert.Contains("licence server refused", error);
+            error = "";
             Assert.False(SelvatroLicenseManager.activateOffline(ref error, "MAGNET_VDC", "2.1", "SN-1", deviceId, "key"));
-            errors.Add(error);
+            Assert.Contains("licence server refused", error);
+            error = "";
             Assert.False(SelvatroLicenseManager.activateNetwork("localhost", 5053, false, new List<int> { 11 }, new List<int>(), ref error));
-            errors.Add(error);
+            Assert.Contains("licence server refused", error);
+            error = "";
             Assert.False(SelvatroLicenseManager.deactivateOnline("SN-1", ref error));
-            errors.Add(error);
+            Assert.Contains("licence server refused", error);
+            error = "";
             Assert.False(SelvatroLicenseManager.checkOutLicense(ref error));
-            errors.Add(error);
-            Assert.All(errors, e => Assert.Contains("licence server refused", e));
+            Assert.Contains("licence server refused", error);
 
             Assert.Empty(SelvatroLicenseManager.getModules());
             Assert.False(SelvatroLicenseManager.checkModule(11));
