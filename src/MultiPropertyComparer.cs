@@ -72,8 +72,13 @@ namespace VdcDorvavia
 		public int CompareValues(object value1, object value2, SortOrder order)
 		{
 			int result=0;
+			//A null value sorts before any other value.
+			if (value1==null || value2==null)
+			{
+				result=(value1==null ? 0 : 1)-(value2==null ? 0 : 1);
+			}
 			//Check if the datatypes are the same.
-			if (value1.GetType()!=value2.GetType()) 
+			else if (value1.GetType()!=value2.GetType()) 
 			{
 				result=value1.ToString().CompareTo(value2.ToString());
 			}

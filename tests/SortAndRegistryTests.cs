@@ -43,6 +43,9 @@ namespace VdcDorvavia.Tests
                 new SortProperty(props["When"], SortOrder.ASC), new SortProperty(props["Name"], SortOrder.ASC)));
             Assert.Equal(new[] { "c", "b", "a" }, Sort(rows, true,
                 new SortProperty(props["When"], SortOrder.ASC), new SortProperty(props["Name"], SortOrder.DESC)));
+
+            rows.Add(new Row { Number = 3 });
+            Assert.Equal(new[] { null, "a", "b", "c" }, Sort(rows, false, new SortProperty(props["Name"], SortOrder.ASC)));
         }
 
         [Fact]
