@@ -117,7 +117,7 @@ namespace VdcDorvavia
         {
             if (licenseManagerUI == null)
             {
-                licenseManagerUI = getObjectFromAssembly("VdcUi", "VdcUi.WpfLicenseInformation", false) as Type; ;
+                licenseManagerUI = getObjectFromAssembly("VdcUi", "VdcUi.WpfLicenseInformation", false) as Type;
             }
             if (licenseManagerUI == null)
                 return false;
