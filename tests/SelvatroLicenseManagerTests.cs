@@ -3,6 +3,7 @@ using System.IO;
 using VdcCommon;
 using VdcUi;
 using Xunit;
+using ModuleId = VdcDorvavia.SelvatroLicenseManager.SelvatroSerialNumberModuleId;
 
 namespace VdcDorvavia.Tests
 {
@@ -55,7 +56,7 @@ namespace VdcDorvavia.Tests
             Assert.False(SelvatroLicenseManager.activateOffline(ref error, "MAGNET_VDC", "2.1", "SN-1", deviceId, "key"));
             Assert.Contains("licence server refused", error);
             error = "";
-            Assert.False(SelvatroLicenseManager.activateNetwork("localhost", 5053, false, new List<int> { 11 }, new List<int>(), ref error));
+            Assert.False(SelvatroLicenseManager.activateNetwork("localhost", 5053, false, new List<int> { (int)ModuleId.explorerModuleId }, new List<int>(), ref error));
             Assert.Contains("licence server refused", error);
             error = "";
             Assert.False(SelvatroLicenseManager.deactivateOnline("SN-1", ref error));
@@ -65,7 +66,7 @@ namespace VdcDorvavia.Tests
             Assert.Contains("licence server refused", error);
 
             Assert.Empty(SelvatroLicenseManager.getModules());
-            Assert.False(SelvatroLicenseManager.checkModule(11));
+            Assert.False(SelvatroLicenseManager.checkModule((int)ModuleId.explorerModuleId));
             Assert.Equal("", SelvatroLicenseManager.getModuleExpirationDate());
             Assert.Equal("", SelvatroLicenseManager.getLicenseSerialNumber());
             SelvatroLicenseManager.setLicensePath("none.tclic");
@@ -82,11 +83,11 @@ namespace VdcDorvavia.Tests
                 features.version = "3.4.5.6";
                 Assert.True(SelvatroLicenseManager.canActivateLicense());
                 Assert.Equal("MAGNET_VDC/3.4", SelvatroLicenseManager.getLicenseProductNameAndVersion());
-                Assert.Equal(11, SelvatroLicenseManager.getThisApplicationModuleId());
+                Assert.Equal((int)ModuleId.explorerModuleId, SelvatroLicenseManager.getThisApplicationModuleId());
 
                 features.InspectionMode = true;
                 Assert.Equal("MAGNET_INSPECTION", SelvatroLicenseManager.getMainProduct());
-                Assert.Equal(1, SelvatroLicenseManager.getThisApplicationModuleId());
+                Assert.Equal((int)ModuleId.inspectModuleId, SelvatroLicenseManager.getThisApplicationModuleId());
             }
             finally
             {
@@ -99,9 +100,9 @@ namespace VdcDorvavia.Tests
         public void LicenceDialogGivesTheHostsAnswer()
         {
             WpfLicenseInformation.Answer = true;
-            Assert.True(SelvatroLicenseManager.showLicenseDialog(11));
+            Assert.True(SelvatroLicenseManager.showLicenseDialog((int)ModuleId.explorerModuleId));
             WpfLicenseInformation.Answer = false;
-            Assert.False(SelvatroLicenseManager.showLicenseDialog(11));
+            Assert.False(SelvatroLicenseManager.showLicenseDialog((int)ModuleId.explorerModuleId));
         }
     }
 }
